@@ -68,7 +68,7 @@ internal static class ChromeBridge {
             if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(claimed)).TotalMinutes > 3) throw new InvalidDataException();
             File.Move(claimed, baseName + ".complete");
             string receipt = baseName + ".receipt";
-            bool succeeded = message["ok"] is bool && (bool)message["ok"];
+            bool succeeded = message.TryGetValue("ok", out object ok) && ok is bool && (bool)ok;
             // The receipt is fully written before it is renamed to .result.
             File.WriteAllText(receipt, succeeded ? "completed" : "failed", Utf8);
             File.Move(receipt, baseName + ".result");

@@ -67,11 +67,12 @@ public class ChromeBridgeTests : IDisposable {
     }
 
     [Theory]
-    [InlineData("true", "completed")]
-    [InlineData("false", "failed")]
+    [InlineData(",\"ok\":true", "completed")]
+    [InlineData(",\"ok\":false", "failed")]
+    [InlineData("", "failed")]
     public void CompleteRenamesClaimAndLeavesReceipt(string ok, string receipt) {
         Write(".claimed", "{}", 170);
-        Assert.Equal("{\"ok\":true}", Send("complete", ",\"ok\":" + ok));
+        Assert.Equal("{\"ok\":true}", Send("complete", ok));
         Assert.True(File.Exists(baseName + ".complete"));
         Assert.Equal(receipt, File.ReadAllText(baseName + ".result"));
     }
